@@ -13,6 +13,26 @@ namespace LDAudioStreaming
 	/// </summary>
 	public abstract partial class LDAudioStream : WaveStream
 	{
+		#region Constructors
+		/// <summary>
+		/// Initializes a new instance of the LDAudioStream class.
+		/// </summary>
+		/// <param name="ampLimit">the largest gain that DynamicGain applies.</param>
+		/// <param name="windowSize">the length in seconds of the window DynamicGain measures.</param>
+		protected LDAudioStream(float ampLimit, float windowSize)
+		{
+			m_ampLimit = ampLimit;
+			m_windowSize = windowSize;
+			m_raw = new PipeStream();
+			m_ready = new PipeStream();
+			// 32 bands stay inside the smallest fft that setFFTSize picks (512, which allows 51).
+			m_fft = new float[32];
+			m_fftSize = 2048;
+			// A whole number of frames of 16-bit and of 32-bit audio, mono or stereo.
+			FileBlockSize = 8192;
+			m_volume = 1.0f;
+		}
+		#endregion
         #region Methods
 		/// <summary>
 		/// add audio data to the end of the buffered output.
@@ -20,6 +40,36 @@ namespace LDAudioStreaming
 		/// <param name="data">audio data to add.</param>
 		/// <param name="count">the number of bytes of audio data to add.</param>
 		public abstract void PushBytes(byte[] data, int count);
+
+		/// <summary>
+		/// Reads played audio out of the stream, buffering more from the source first.
+		/// </summary>
+		/// <param name="buffer">the array to fill.</param>
+		/// <param name="offset">the index in buffer of the first byte to fill.</param>
+		/// <param name="count">the most bytes to read.</param>
+		/// <returns>the number of bytes read, 0 at the end of the stream.</returns>
+		public override unsafe int Read(byte[] buffer, int offset, int count)
+		{
+			if (m_source != null) BufferSecond();
+			int read;
+			if (m_dynamicGain)
+			{
+				read = m_ready.Read(buffer, offset, count);
+			}
+			else
+			{
+				// FlushBytes moves the tail of the source from m_raw into m_ready.
+				read = m_raw.Read(buffer, offset, count);
+				read += m_ready.Read(buffer, offset + read, count - read);
+			}
+			fixed (byte* data = buffer)
+			{
+				applyVolume(data + offset, read, m_volume);
+			}
+			RunFFT(buffer, offset / m_sizeOfSample, read / m_sizeOfSample);
+			m_bytesRead += read;
+			return read;
+		}
 
 		/// <summary>
 		/// Reset the internal state of the object.
@@ -113,9 +163,9 @@ namespace LDAudioStreaming
 				double bytes = 0;
 				if (m_dynamicGain) bytes = m_ready.Available;
 				else bytes = m_raw.Available;
-				// Divides by BitsPerSample rather than bytes per sample; for 16-bit mono at 8000
-				// Hz, 16000 bytes gives 1000 here and 0.125 seconds.
-				double numSamples = bytes / m_waveFormat.BitsPerSample;
+				// BlockAlign is the bytes of one frame; for 16-bit mono at 8000 Hz, 16000 bytes
+				// gives 8000 frames here and 1 second.
+				double numSamples = bytes / m_waveFormat.BlockAlign;
 				return TimeSpan.FromSeconds(numSamples / SampleRate);
 			}
 		}

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using Exocortex.DSP;
 using NAudio.Wave;
 
@@ -38,13 +41,48 @@ namespace LDAudioStreaming
 			}
 		}
 
+		/// <summary>
+		/// Initializes a new instance of the LDOggStream class.
+		/// </summary>
+		/// <param name="data">the stream the Ogg Vorbis data will be read from. should not be seeked before being passed in.</param>
+		/// <param name="dynamicGain">whether the volume is normalized against a running average.</param>
+		public unsafe LDOggStream(Stream data, bool dynamicGain) : base(0.75f, 300.0f)
+		{
+			bool success = false;
+			try
+			{
+				m_source = data;
+				SetCanSeek(true);
+				byte[] first = new byte[FileBlockSize];
+				Initialize(first, data.Read(first, 0, first.Length));
+				m_waveFormat = NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
+				setFFTSize(SampleRate);
+				// The last page's granule position is the decoded length.
+				long resume = data.Position;
+				getPageForPos(long.MaxValue, ref m_expectedLengthInBytes);
+				data.Position = resume;
+				DynamicGain = dynamicGain;
+				// The first block was queued before the gain was set; a source that ended in it is
+				// flushed through here.
+				if (m_dynamicGain) PumpNormalization();
+				success = true;
+			}
+			finally
+			{
+				if (!success)
+				{
+					Dispose(true);
+				}
+			}
+		}
+
 		#endregion
 		#region Methods and Destructor
 
 		private bool m_initialized = false;
 		/// <summary>
-		/// These native structures are allocated separately and freed in ReleaseNative; the sizes
-		/// passed to delete must match their allocation sizes.
+		/// These native structures are allocated separately by create and freed in ReleaseNative;
+		/// delete frees each whatever size it is given.
 		/// </summary>
 		private unsafe ogg_sync_state* oy = null;
 		private unsafe ogg_stream_state* os = null;
@@ -128,6 +166,16 @@ namespace LDAudioStreaming
 				vorbis_info_clear(vi);
 				delete(vi, 32u);
 				vi = null;
+			}
+			if (op != null)
+			{
+				delete(op, 0u);
+				op = null;
+			}
+			if (og != null)
+			{
+				delete(og, 0u);
+				og = null;
 			}
 			if (oy != null)
 			{
@@ -279,6 +327,148 @@ namespace LDAudioStreaming
 			{
 				*(float*)(i * 4 + data) = (float)(volume * *(float*)(i * 4 + data));
 			}
+		}
+
+		/// <summary>
+		/// Sets up the decoder, reads the Vorbis headers from the first block of data and queues
+		/// the audio that follows them.
+		/// </summary>
+		/// <param name="data">the first block of the Ogg Vorbis stream</param>
+		/// <param name="count">the number of bytes in data</param>
+		private unsafe void Initialize(byte[] data, int count)
+		{
+			m_sizeOfSample = 4;
+			try
+			{
+				oy = create<ogg_sync_state>();
+				ogg_sync_init(oy);
+				os = create<ogg_stream_state>();
+				ogg_stream_init(os, 0);
+				og = create<ogg_page>();
+				op = create<ogg_packet>();
+				vi = create<vorbis_info>();
+				vorbis_info_init(vi);
+				vc = create<vorbis_comment>();
+				vorbis_comment_init(vc);
+				PushBytes(data, count);
+				if (m_readyToEnque == 0)
+				{
+					throw new InvalidDataException("The data does not start an Ogg Vorbis stream.");
+				}
+			}
+			catch
+			{
+				ReleaseNative();
+				throw;
+			}
+		}
+
+		/// <summary>
+		/// Decodes a block of Ogg Vorbis data; pages and packets cut at its end are finished by the next block.
+		/// </summary>
+		/// <param name="data">the array holding the block</param>
+		/// <param name="offset">the index in data of the first byte</param>
+		/// <param name="count">the number of bytes in the block</param>
+		/// <returns>the decoded audio, as buffers of interleaved 32-bit floats</returns>
+		private unsafe List<byte[]> DecodeBlock(byte[] data, int offset, int count)
+		{
+			List<byte[]> decoded = new List<byte[]>();
+			Marshal.Copy(data, offset, (IntPtr)ogg_sync_buffer(oy, (IntPtr)count), count);
+			ogg_sync_wrote(oy, (IntPtr)count);
+			int result;
+			while ((result = ogg_sync_pageout(oy, og)) != 0)
+			{
+				// -1: bytes were skipped to find the next page
+				if (result < 0) continue;
+				if (m_readyToEnque == 0) ogg_stream_reset_serialno(os, ogg_page_serialno(og));
+				ogg_stream_pagein(os, og);
+				while ((result = ogg_stream_packetout(os, op)) != 0)
+				{
+					// -1: a gap in the packets
+					if (result < 0) continue;
+					if (!m_initialized)
+					{
+						ReadHeader();
+					}
+					else if (vorbis_synthesis(vb, op) == 0)
+					{
+						vorbis_synthesis_blockin(vd, vb);
+						float** pcm;
+						int samples;
+						int channels = vi->channels;
+						while ((samples = vorbis_synthesis_pcmout(vd, &pcm)) > 0)
+						{
+							byte[] block = new byte[samples * channels * 4];
+							fixed (byte* output = block)
+							{
+								for (int i = 0; i < samples; ++i)
+								{
+									for (int c = 0; c < channels; ++c)
+									{
+										((float*)output)[i * channels + c] = pcm[c][i];
+									}
+								}
+							}
+							vorbis_synthesis_read(vd, samples);
+							decoded.Add(block);
+						}
+					}
+				}
+			}
+			return decoded;
+		}
+
+		/// <summary>
+		/// Hands the packet in op to libvorbis as the next of the three headers; after the last,
+		/// takes the comments and starts the decoder.
+		/// </summary>
+		private unsafe void ReadHeader()
+		{
+			if (vorbis_synthesis_headerin(vi, vc, op) != 0)
+			{
+				throw new InvalidDataException("The stream is not Ogg Vorbis.");
+			}
+			if (++m_readyToEnque == 3)
+			{
+				for (int i = 0; i < vc->comments; ++i)
+				{
+					m_comments.Add(Encoding.UTF8.GetString(((byte**)vc->user_comments)[i], ((int*)vc->comment_lengths)[i]));
+				}
+				vd = create<vorbis_dsp_state>();
+				vorbis_synthesis_init(vd, vi);
+				vb = create<vorbis_block>();
+				vorbis_block_init(vd, vb);
+				m_initialized = true;
+			}
+		}
+
+		/// <summary>
+		/// Finds the Ogg page in the source from which decoding resumes for an output position.
+		/// </summary>
+		/// <param name="value">the output byte position to find</param>
+		/// <param name="page_in_output">set to the output byte position at which the page's audio starts</param>
+		/// <returns>the byte offset of the page in the source, or its length when value is past the end</returns>
+		private long getPageForPos(long value, ref long page_in_output)
+		{
+			byte[] header = new byte[27];
+			long offset = 0;
+			page_in_output = 0;
+			m_source.Position = 0;
+			while (m_source.Read(header, 0, header.Length) == header.Length)
+			{
+				// A page's granule position is the sample count at the end of its last whole
+				// packet, so its audio runs from the granule position of the page before.
+				long end = BitConverter.ToInt64(header, 6) * Channels * m_sizeOfSample;
+				if (end > value) break;
+				page_in_output = Math.Max(page_in_output, end);
+				offset += header.Length + header[26];
+				for (int i = 0; i < header[26]; ++i)
+				{
+					offset += m_source.ReadByte();
+				}
+				m_source.Position = offset;
+			}
+			return offset;
 		}
 		#endregion	
 	}
