@@ -34,7 +34,6 @@ namespace Example
 				{
 					writer.Write(buffer, 0, read);
 				}
-				Console.WriteLine("Read: {0} bytes", stream.Position);
 				Console.WriteLine("FFT bands: {0}", string.Join(" ", Array.ConvertAll(stream.FFT, band => band.ToString("0.00"))));
 			}
 			return 0;

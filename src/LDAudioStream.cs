@@ -27,6 +27,7 @@ namespace LDAudioStreaming
 			m_ready = new PipeStream();
 			// 32 bands stay inside the smallest fft that setFFTSize picks (512, which allows 51).
 			m_fft = new float[32];
+			// for the rates that setFFTSize leaves alone, such as 44100 Hz
 			m_fftSize = 2048;
 			// A whole number of frames of 16-bit and of 32-bit audio, mono or stereo.
 			FileBlockSize = 8192;

@@ -169,12 +169,12 @@ namespace LDAudioStreaming
 			}
 			if (op != null)
 			{
-				delete(op, 0u);
+				delete(op, 48u);
 				op = null;
 			}
 			if (og != null)
 			{
-				delete(og, 0u);
+				delete(og, 32u);
 				og = null;
 			}
 			if (oy != null)

@@ -27,7 +27,6 @@ namespace LDAudioStreaming
 		/// <param name="count">the number of bytes of data to add</param>
 		public void Write(byte[] data, int count)
 		{
-			if (count <= 0) return;
 			byte[] block = new byte[count];
 			System.Array.Copy(data, block, count);
 			m_data.Enqueue(block);
