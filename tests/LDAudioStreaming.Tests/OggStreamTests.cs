@@ -15,13 +15,6 @@ namespace LDAudioStreaming.Tests
 		private static readonly byte[] Tone = File.ReadAllBytes("tone.ogg");
 		private const int DecodedLength = 192000 * 2 * 4;
 
-		private static float[] Floats(byte[] data)
-		{
-			float[] samples = new float[data.Length / 4];
-			Buffer.BlockCopy(data, 0, samples, 0, samples.Length * 4);
-			return samples;
-		}
-
 		/// <summary>
 		/// Counts the rising zero crossings of one channel over one second.
 		/// </summary>
@@ -48,7 +41,7 @@ namespace LDAudioStreaming.Tests
 			Assert.Equal(2, stream.WaveFormat.Channels);
 			Assert.Equal(new[] { "TITLE=Tone", "ARTIST=LDAudioStreaming" }, stream.Comments);
 			Assert.Equal(DecodedLength, stream.Length);
-			float[] audio = Floats(WaveStreamTests.ReadAll(stream, 4000));
+			float[] audio = WaveStreamTests.Samples<float>(WaveStreamTests.ReadAll(stream, 4000));
 			Assert.Equal(DecodedLength / 4, audio.Length);
 			Assert.InRange(Frequency(audio, 0), 439, 441);
 			Assert.InRange(Frequency(audio, 1), 879, 881);
@@ -70,7 +63,7 @@ namespace LDAudioStreaming.Tests
 			float[] whole;
 			using (LDOggStream stream = new LDOggStream(new MemoryStream(Tone), false))
 			{
-				whole = Floats(WaveStreamTests.ReadAll(stream, 6400));
+				whole = WaveStreamTests.Samples<float>(WaveStreamTests.ReadAll(stream, 6400));
 			}
 			using (LDOggStream stream = new LDOggStream(new MemoryStream(Tone), false))
 			{
@@ -78,7 +71,7 @@ namespace LDAudioStreaming.Tests
 				// the third page holds samples 48640 to 97792, the fourth those up to 146944
 				stream.Position = 100000 * 8 + 3;
 				Assert.Equal(97792 * 8, stream.Position);
-				float[] rest = Floats(WaveStreamTests.ReadAll(stream, 6400));
+				float[] rest = WaveStreamTests.Samples<float>(WaveStreamTests.ReadAll(stream, 6400));
 				Assert.Equal(whole.Length - 97792 * 2, rest.Length);
 				// past the overlap of the first packet, which decodes against the one before the seek
 				Assert.Equal(whole.Skip(97792 * 2 + 2048), rest.Skip(2048));

@@ -60,10 +60,13 @@ namespace LDAudioStreaming.Tests
 			return all.ToArray();
 		}
 
-		private static short[] Samples(byte[] data)
+		/// <summary>
+		/// The samples in audio bytes, as shorts or floats.
+		/// </summary>
+		internal static T[] Samples<T>(byte[] data) where T : unmanaged
 		{
-			short[] samples = new short[data.Length / 2];
-			Buffer.BlockCopy(data, 0, samples, 0, samples.Length * 2);
+			T[] samples = new T[data.Length / System.Runtime.InteropServices.Marshal.SizeOf<T>()];
+			Buffer.BlockCopy(data, 0, samples, 0, Buffer.ByteLength(samples));
 			return samples;
 		}
 
@@ -125,8 +128,8 @@ namespace LDAudioStreaming.Tests
 			byte[] pcm = Sine(440, 10000, 8000, 8000);
 			using LDWaveStream stream = new LDWaveStream(pcm, pcm.Length, 8000, 1);
 			stream.Volume = 0.5f;
-			short[] halved = Samples(ReadAll(stream, 1000));
-			Assert.Equal(Samples(pcm).Select(s => (short)(s / 2)), halved);
+			short[] halved = Samples<short>(ReadAll(stream, 1000));
+			Assert.Equal(Samples<short>(pcm).Select(s => (short)(s / 2)), halved);
 			stream.Volume = 2.0f;
 			Assert.Equal(1.0f, stream.Volume);
 			stream.Volume = -1.0f;
@@ -144,13 +147,13 @@ namespace LDAudioStreaming.Tests
 			{
 				byte[] pcm = Sine(250, amplitude, rate, count);
 				using LDWaveStream stream = new LDWaveStream(Wav(pcm, rate, 1), true);
-				short[] output = Samples(ReadAll(stream, 3200));
+				short[] output = Samples<short>(ReadAll(stream, 3200));
 				Assert.Equal(count, output.Length);
 				// a steady part: the sine at the expected gain
 				double peak = output.Skip(10000).Take(8000).Max(s => Math.Abs((double)s));
 				Assert.InRange(peak, amplitude * gain * 0.97, amplitude * gain * 1.03);
 				// the part block at the end of the file is flushed through as it came
-				Assert.Equal(Samples(pcm).Skip(count - 1000), output.Skip(count - 1000));
+				Assert.Equal(Samples<short>(pcm).Skip(count - 1000), output.Skip(count - 1000));
 			}
 		}
 
