@@ -153,7 +153,7 @@ namespace LDAudioStreaming
 		/// volume should be dynamically adjusted based upon a running average of the
 		/// volume of the incoming stream.
 		/// </summary>
-		public bool DynamicGain { get { return m_dynamicGain; } set { m_currentSample = 0; m_dynamicGain = value; } }
+		public bool DynamicGain { get { return m_dynamicGain; } set { m_currentSample = 0; m_squaredTotal = 0.0f; m_dynamicGain = value; } }
 		/// <summary>
 		/// Gets the amount of data that has been queued up, measured in time
 		/// </summary>
@@ -181,8 +181,8 @@ namespace LDAudioStreaming
 		/// runs an fft on the provided data
 		/// </summary>
 		/// <param name="data">data to create fft from</param>
-		/// <param name="offset">the index of the first byte to fft</param>
-		/// <param name="count">the number of bytes to fft</param>
+		/// <param name="offset">the index of the first sample to fft</param>
+		/// <param name="count">the number of samples in data from offset</param>
 		protected void RunFFT(byte[] data, int offset, int count)
 		{
 			// we need the full fft size of data before we can run the fft. otherwise ignore data
@@ -369,9 +369,9 @@ namespace LDAudioStreaming
 					if (m_source.Position < m_source.Length)
 					{
 						// Available is in bytes; dividing by the sample size and the rate gives
-						// whole seconds, so reading continues until at least one second is ready
-						// or the source ends.
-						while (m_ready.Available / m_sizeOfSample / SampleRate < 1)
+						// whole seconds, so reading continues until at least one second is buffered
+						// in the pipe that Read takes from, or the source ends.
+						while ((m_dynamicGain ? m_ready : m_raw).Available / m_sizeOfSample / SampleRate < 1)
 						{
 							int read = m_source.Read(data, 0, data.Length);
 							if (read > 0)
@@ -433,7 +433,9 @@ namespace LDAudioStreaming
 					m_processingBuffer = normalData;
 				}
 			}
-			if (m_source != null && m_source.Position >= m_source.Length)
+			// m_samples is null while the source has been shorter than one block; FlushBytes then
+			// passes it through as it came.
+			if (m_source != null && m_source.Position >= m_source.Length && m_samples != null)
 			{
 				// At end of source, silent blocks are pushed through until the delay line has
 				// emptied, so the last window of real audio is written out.

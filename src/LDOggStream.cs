@@ -36,7 +36,7 @@ namespace LDAudioStreaming
 			{
 				if(!success)
 				{
-					base.Dispose(true);
+					Dispose(true);
 				}
 			}
 		}

@@ -302,6 +302,8 @@ namespace LDAudioStreaming
 				// 11. BitsPerSample
 				// 8 bits = 8, 16 bits = 16
 				m_sizeOfSample = (short)(reader.ReadInt16()/8);
+				// The samples are read, scaled and played as 16-bit.
+				if (m_sizeOfSample != 2) throw new NotSupportedException("Only 16-bit PCM WAV files are supported.");
 
 				// 12. Subchunk2ID
 				// Contains the letters "data"

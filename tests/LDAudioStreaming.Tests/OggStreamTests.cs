@@ -53,7 +53,10 @@ namespace LDAudioStreaming.Tests
 		{
 			using LDOggStream stream = new LDOggStream(new MemoryStream(Tone), false);
 			Assert.Equal(DecodedLength, stream.Length);
-			Assert.Equal(DecodedLength, WaveStreamTests.ReadAll(stream, 6400).Length);
+			Assert.Equal(6400, stream.Read(new byte[6400], 0, 6400));
+			// what the first 8192 bytes of the file hold is decoded ahead, not all 12 seconds
+			Assert.True(stream.TimeBuffered < TimeSpan.FromSeconds(6));
+			Assert.Equal(DecodedLength - 6400, WaveStreamTests.ReadAll(stream, 6400).Length);
 			Assert.Equal(0, stream.Read(new byte[100], 0, 100));
 		}
 

@@ -81,6 +81,9 @@ namespace LDAudioStreaming.Tests
 			Assert.Equal(pcm, ReadAll(stream, 3000));
 			Assert.Equal(0, stream.Read(new byte[100], 0, 100));
 			Assert.Equal(pcm.Length, stream.Position);
+			byte[] eightBit = Wav(pcm, 16000, 2).ToArray();
+			eightBit[34] = 8;
+			Assert.Throws<NotSupportedException>(() => new LDWaveStream(new MemoryStream(eightBit), false));
 		}
 
 		[Fact]
@@ -155,6 +158,24 @@ namespace LDAudioStreaming.Tests
 				// the part block at the end of the file is flushed through as it came
 				Assert.Equal(Samples<short>(pcm).Skip(count - 1000), output.Skip(count - 1000));
 			}
+			// a file shorter than one block is never normalized and plays as it came
+			byte[] tiny = Sine(250, 1000, rate, 1000);
+			Assert.Equal(tiny, ReadAll(new LDWaveStream(Wav(tiny, rate, 1), true), 400));
+		}
+
+		[Fact]
+		public void TurningDynamicGainOffAndOnRestartsTheWindow()
+		{
+			byte[] pcm = Sine(250, 30000, 8000, 1500000);
+			using LDWaveStream stream = new LDWaveStream(pcm, 0, 8000, 1);
+			stream.DynamicGain = true;
+			stream.PushBytes(pcm, 480000);
+			stream.DynamicGain = false;
+			stream.DynamicGain = true;
+			stream.PushBytes(pcm.Skip(480000).ToArray(), pcm.Length - 480000);
+			// only the audio pushed after the restart is measured: the sine at a fifth of full scale
+			double peak = Samples<short>(ReadAll(stream, 8000)).TakeLast(8000).Max(s => Math.Abs((double)s));
+			Assert.InRange(peak, 0.2 * short.MaxValue * 0.97, 0.2 * short.MaxValue * 1.03);
 		}
 
 		[Fact]
