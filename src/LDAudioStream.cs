@@ -116,7 +116,7 @@ namespace LDAudioStreaming
 		/// Gets the amount of buffered samples
 		/// </summary>
 		public abstract long BufferedSamples { get; }
-		public virtual int SampleSize { get { return (int)m_sizeOfSample; } }
+		public virtual int SampleSize { get { return m_sizeOfSample; } }
 		/// <summary>
 		/// Gets the audio stream format
 		/// </summary>
@@ -203,33 +203,33 @@ namespace LDAudioStreaming
 				// Bins below magnify are skipped, so the first output band starts at bin 16, or
 				// bin 12 for FFT sizes under 2048.
 				int magnify = 16;
-				float count1 = 1.0f;
-				int m = 0;
+				float binsPerBand = 1.0f;
+				int bin = 0;
 				if (m_fftSize < 2048) magnify = 12;
 
 				for (int j = 0; j < m_fft.Length; ++j)
 				{
 					m_fft[j] = 0.0f;
-					// Each output band sums count1 bins, and count1 grows by 0.5 per band until it
+					// Each output band sums binsPerBand bins, which grows by 0.5 per band until it
 					// reaches magnify, so higher bands cover wider frequency ranges; with magnify
 					// 16 the band widths go 1, 2, 2, 3, 3 and so on.
-					for (int k = 0; k < count1; ++k)
+					for (int k = 0; k < binsPerBand; ++k)
 					{
-						double re = newFft[m + magnify].Re;
-						double im = newFft[m + magnify].Im;
+						double re = newFft[bin + magnify].Re;
+						double im = newFft[bin + magnify].Im;
 						double magnitude = (float)Math.Sqrt(re * re + im * im) / (double)short.MaxValue;
 						m_fft[j] = (float)(m_fft[j] + magnitude);
-						m += 1;
+						bin += 1;
 					}
 					// Without dynamic gain the band average is multiplied by 24 to lift quiet,
 					// unnormalized audio; with dynamic gain it is a plain average.
-					float newdiv = (float)(count1 / 24.0);
+					float divisor = (float)(binsPerBand / 24.0);
 					if (m_dynamicGain)
 					{
-						newdiv = count1;
+						divisor = binsPerBand;
 					}
-					m_fft[j] = (float)(m_fft[j] / newdiv);
-					if (count1 < magnify) count1 = count1 + 0.5f;
+					m_fft[j] = m_fft[j] / divisor;
+					if (binsPerBand < magnify) binsPerBand = binsPerBand + 0.5f;
 				}
 			}
 		}
@@ -247,8 +247,7 @@ namespace LDAudioStreaming
 				// The window length is derived once from the window duration and sample rate, for
 				// example 300 seconds at 8000 Hz gives 2,400,000 squared samples. The delay line
 				// holds half that many samples.
-				int s = (int)(m_windowSize * (double)m_waveFormat.SampleRate);
-				m_windowLength = s;
+				m_windowLength = (int)(m_windowSize * (double)m_waveFormat.SampleRate);
 				m_window = new float[m_windowLength];
 				m_samples = new short[m_windowLength / 2];
 				m_currentSample = 0;
@@ -258,11 +257,11 @@ namespace LDAudioStreaming
 			int inputPos = 0;
 			int outputPos = 0;
 			bool normalized = false;
-            long mCurrentSample = m_currentSample;
-			float s1 = 0.2f;
+            long blockStart = m_currentSample;
+			float targetLevel = 0.2f;
 			// m_currentSample counts samples across all calls, so the loop runs exactly
 			// sampleCount times starting from where the previous block ended.
-			while (m_currentSample < sampleCount + mCurrentSample)
+			while (m_currentSample < sampleCount + blockStart)
 			{
 				try
 				{
@@ -278,13 +277,13 @@ namespace LDAudioStreaming
 						float stddev = (float)Math.Sqrt((double)m_squaredTotal / (float)amountInWindow);
 
 						float max = stddev * 1.414f;
-						float ampNeeded = Math.Min(m_ampLimit, (float)((double)short.MaxValue / max * s1));
+						float ampNeeded = Math.Min(m_ampLimit, (float)((double)short.MaxValue / max * targetLevel));
 						short sampleInWindow = m_samples[m_currentSample % m_samples.Length];
 						short normalizedSample = (short)Math.Min(Math.Max((int)Math.Round((double)sampleInWindow * ampNeeded), short.MinValue), short.MaxValue);
 						// Samples delayed from earlier blocks belong to the previous buffer, so
 						// until this block has produced a full delay line of output, results are
 						// written into m_processingBuffer instead of in place.
-						if (m_currentSample - mCurrentSample >= m_samples.Length)
+						if (m_currentSample - blockStart >= m_samples.Length)
 						{
 							setSample(data, outputPos, normalizedSample);
 							outputPos += m_sizeOfSample;
@@ -300,22 +299,17 @@ namespace LDAudioStreaming
 						normalized = true;
 					}
 
-					float[] window = m_window;
-					long currentSample = m_currentSample;
-					long len2 = window.Length;
-					if (currentSample >= len2)
+					if (m_currentSample >= m_window.Length)
 					{
 						// Once the window has wrapped, the squared value being overwritten is
 						// subtracted, keeping m_squaredTotal a running sum over the last window
 						// length of samples.
-						float leftDropped = window[currentSample % len2];
-						m_squaredTotal -= (leftDropped);
+						m_squaredTotal -= m_window[m_currentSample % m_window.Length];
 					}
-					m_samples[(int)(m_currentSample % m_samples.Length)] = ((short)(int)sample);
-					double sdmode = (double)sample;
-					sample = ((float)(sdmode * sdmode));
+					m_samples[m_currentSample % m_samples.Length] = (short)(int)sample;
+					sample *= sample;
 					m_window[m_currentSample % m_window.Length] = sample;
-					m_squaredTotal += (sample);
+					m_squaredTotal += sample;
 				}
 				catch (System.IndexOutOfRangeException e)
 				{
@@ -439,8 +433,7 @@ namespace LDAudioStreaming
 			{
 				// At end of source, silent blocks are pushed through until the delay line has
 				// emptied, so the last window of real audio is written out.
-				long toActuallyFlush = m_currentSample;
-				long endOfWindowSample = m_samples.Length + toActuallyFlush;
+				long endOfWindowSample = m_samples.Length + m_currentSample;
 				while (m_currentSample < endOfWindowSample)
 				{
 					byte[] pad = new byte[FileBlockSize];
