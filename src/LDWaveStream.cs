@@ -34,7 +34,7 @@ namespace LDAudioStreaming
 			{
 				// A null stream leaves an empty object that is treated as successfully built, with
 				// no format and no source.
-				if (!(data != null))
+				if (data == null)
 				{
 					success = true;
 					return;
@@ -225,10 +225,9 @@ namespace LDAudioStreaming
                     // The position is rounded down to a whole sample so reads stay aligned to
                     // sample boundaries.
                     value -= (value % m_sizeOfSample);
-                    long position = m_dataStart;
                     // Offsets are relative to m_dataStart; Math.Max keeps a negative value from
                     // seeking before the audio data.
-                    m_source.Position = Math.Max(position, position + value);
+                    m_source.Position = Math.Max(m_dataStart, m_dataStart + value);
                     m_ready.Clear();
                     m_raw.Clear();
                     m_bytesRead = value;
@@ -263,12 +262,12 @@ namespace LDAudioStreaming
 				// 3. Format should be WAVE for our needs
 				// WAVE = "RIFF"; Contains the letters "WAVE" 
 				// (0x57415645 big-endian form).
-                byte[] what = reader.ReadBytes(4);
+                byte[] format = reader.ReadBytes(4);
 
 				// 4. Subchunk1ID
 				// Contains the letters "fmt " 
-				// (0x666d7420 big-endian form).；
-                byte[] hm = reader.ReadBytes(4);
+				// (0x666d7420 big-endian form).
+                byte[] subChunk1Id = reader.ReadBytes(4);
 
 				// 5. Subchunk1Size
 				// 16 for PCM.  
@@ -301,7 +300,7 @@ namespace LDAudioStreaming
 
 				// 11. BitsPerSample
 				// 8 bits = 8, 16 bits = 16
-				m_sizeOfSample = (short)(reader.ReadInt16()/8);
+				m_sizeOfSample = reader.ReadInt16() / 8;
 				// The samples are read, scaled and played as 16-bit.
 				if (m_sizeOfSample != 2) throw new NotSupportedException("Only 16-bit PCM WAV files are supported.");
 
@@ -312,7 +311,7 @@ namespace LDAudioStreaming
 
 				// 13. Subchunk2Size
 				// NumSamples * NumChannels * BitsPerSample/8
-				m_expectedLengthInBytes = (int)reader.ReadInt32();
+				m_expectedLengthInBytes = reader.ReadInt32();
 				// 14. Data
 				// The actual sound data.
                 wf = new WaveFormat(sampleRate, numChannels);
