@@ -28,7 +28,7 @@ namespace LDAudioStreaming
 				Initialize(data, count);
 				// Initialize must run first, since SampleRate and Channels read from the
 				// vorbis_info it sets up.
-				m_waveFormat = NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat((int)SampleRate, (int)Channels);
+				m_waveFormat = NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels);
 				setFFTSize(SampleRate);
 				success = true;
 			}
@@ -197,8 +197,7 @@ namespace LDAudioStreaming
 			List<byte[]> processed = DecodeBlock(data, 0, count);
 			for (int i = 0; i < processed.Count; ++i)
 			{
-				long written = processed[i].Length;
-				m_bytesWritten += written;
+				m_bytesWritten += processed[i].Length;
 				m_raw.Write(processed[i], processed[i].Length);
 			}
 			processed.Clear();
@@ -237,8 +236,7 @@ namespace LDAudioStreaming
 			{
 				// vi is read without a null check, so this property is only valid after Initialize
 				// has succeeded.
-				vorbis_info* vi1 = vi;
-				return vi1->rate;
+				return vi->rate;
 			}
 		}
 
@@ -249,8 +247,7 @@ namespace LDAudioStreaming
 		{
 			get
 			{
-				vorbis_info* vi1 = vi;
-				return vi1->channels;
+				return vi->channels;
 			}
 		}
 
@@ -303,7 +300,7 @@ namespace LDAudioStreaming
 		{
 			// Float samples in the range -1 to 1 are scaled to the short range, so Normalize
 			// handles both formats on one scale.
-			return (float)(BitConverter.ToSingle(data, pos) * short.MaxValue);
+			return BitConverter.ToSingle(data, pos) * short.MaxValue;
 		}
 
 		/// <summary>
@@ -314,7 +311,7 @@ namespace LDAudioStreaming
 		/// <param name="value">the sample we are setting.</param>
 		protected override void setSample(byte[] data, int pos, float value)
 		{
-			BitConverter.GetBytes((float)(value / short.MaxValue)).CopyTo(data, pos);
+			BitConverter.GetBytes(value / short.MaxValue).CopyTo(data, pos);
 		}
 
 		
@@ -325,7 +322,7 @@ namespace LDAudioStreaming
 			length = (int)((uint)length >> 2);
 			for (int i = 0; i < length; ++i)
 			{
-				*(float*)(i * 4 + data) = (float)(volume * *(float*)(i * 4 + data));
+				*(float*)(i * 4 + data) = volume * *(float*)(i * 4 + data);
 			}
 		}
 
